@@ -1,0 +1,27 @@
+using Alrefen.Bridge.Core.Generated;
+using Alrefen.Bridge.Core.Signing.Tokens;
+
+namespace Alrefen.Bridge.Core.Signing.Engine;
+
+/// <summary>
+/// Why the engine is asking for the token PIN.
+/// </summary>
+public enum PinPromptReason { CardHolder, Admin }
+
+public sealed record PinPromptContext(
+    TokenInfo Token,
+#pragma warning disable CS0618
+    TokenCertificate Certificate,
+#pragma warning restore CS0618
+    SigningRequest? Request,
+    PinPromptReason Reason,
+    int Attempt,
+    bool PreviousAttemptIncorrect);
+
+/// <summary>
+/// Prompts the user for the token PIN. Returns null when the user declines/cancels.
+/// </summary>
+public interface IPinPrompt
+{
+    Task<System.Security.SecureString?> RequestPinAsync(PinPromptContext context, CancellationToken ct);
+}

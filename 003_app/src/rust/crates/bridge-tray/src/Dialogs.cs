@@ -1,0 +1,3 @@
+namespace Alrefen.Bridge.App.Dialogs;
+
+public enum AutoSignWarningKind { Invoices, Decisions }
