@@ -7,6 +7,7 @@ using Alrefen.Bridge.Core.Http;
 using Alrefen.Bridge.Core.Signing;
 using Alrefen.Bridge.Core.Signing.Engine;
 using Serilog;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Connection;
 
@@ -19,7 +20,7 @@ public sealed class SigningRequestHandler : ISigningRequestHandler
 {
     private readonly Guid _agentId;
     private readonly string _agentSecret;
-    private readonly Ed25519KeyPair _key;
+    private readonly Ed25519Key _key;
     private readonly ISigningEngine _engine;
     private readonly HttpClient _http;
     private readonly ILogger? _logger;
@@ -28,7 +29,7 @@ public sealed class SigningRequestHandler : ISigningRequestHandler
         Uri apiBaseUrl,
         Guid agentId,
         string agentSecret,
-        Ed25519KeyPair key,
+        Ed25519Key key,
         ISigningEngine engine,
         HttpClient? httpClient = null,
         ILogger? logger = null)

@@ -1,6 +1,7 @@
 using System.Net;
 using Alrefen.Bridge.Core.Generated;
 using Alrefen.Bridge.Core.Signing;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Pairing;
 
@@ -14,7 +15,7 @@ public sealed class PairingOutcome
 
     public AgentPairResponse? Response { get; }
 
-    public Ed25519KeyPair? KeyPair { get; }
+    public Ed25519Key? KeyPair { get; }
 
     public HttpStatusCode? StatusCode { get; }
 
@@ -25,7 +26,7 @@ public sealed class PairingOutcome
     private PairingOutcome(
         bool success,
         AgentPairResponse? response,
-        Ed25519KeyPair? keyPair,
+        Ed25519Key? keyPair,
         HttpStatusCode? statusCode,
         string? errorCode,
         string? errorMessage)
@@ -38,7 +39,7 @@ public sealed class PairingOutcome
         ErrorMessage = errorMessage;
     }
 
-    public static PairingOutcome Ok(AgentPairResponse response, Ed25519KeyPair keyPair) =>
+    public static PairingOutcome Ok(AgentPairResponse response, Ed25519Key keyPair) =>
         new(true, response, keyPair, null, null, null);
 
     public static PairingOutcome Failed(HttpStatusCode statusCode, string? errorCode, string? errorMessage) =>

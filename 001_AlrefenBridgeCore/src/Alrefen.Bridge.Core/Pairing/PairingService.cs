@@ -3,6 +3,7 @@ using System.Text.Json;
 using Alrefen.Bridge.Core.Generated;
 using Alrefen.Bridge.Core.Http;
 using Alrefen.Bridge.Core.Signing;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Pairing;
 
@@ -33,7 +34,7 @@ public sealed class PairingService
         string version,
         CancellationToken ct = default)
     {
-        var keyPair = Ed25519KeyPair.Generate();
+        var keyPair = Ed25519Key.Generate();
         var request = new AgentPairRequest
         {
             Code = code,

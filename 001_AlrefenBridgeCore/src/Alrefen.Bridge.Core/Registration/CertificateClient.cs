@@ -10,10 +10,10 @@ namespace Alrefen.Bridge.Core.Registration;
 
 public sealed record CertificateRegistrationOutcome(
     bool Success,
-    AgentCertificateView? View,
-    HttpStatusCode? StatusCode,
-    string? ErrorCode,
-    string? ErrorMessage)
+    AgentCertificateView? View = null,
+    HttpStatusCode? StatusCode = null,
+    string? ErrorCode = null,
+    string? ErrorMessage = null)
 {
     /// <summary>True when the registration succeeded or the server already had this certificate registered (409).</summary>
     public bool AlreadyRegistered => Success || StatusCode == HttpStatusCode.Conflict;

@@ -29,7 +29,7 @@ public sealed class DpapiSecretStore : ISecretStore
     public void Save(string name, byte[] value)
     {
         Directory.CreateDirectory(_directory);
-        var protectedData = ProtectedData.Protect(value, entropy: null, DataProtectionScope.CurrentUser);
+        var protectedData = ProtectedData.Protect(value, optionalEntropy: null, DataProtectionScope.CurrentUser);
         File.WriteAllBytes(PathFor(name), protectedData);
     }
 
@@ -41,7 +41,7 @@ public sealed class DpapiSecretStore : ISecretStore
             return null;
         }
 
-        return ProtectedData.Unprotect(File.ReadAllBytes(path), entropy: null, DataProtectionScope.CurrentUser);
+        return ProtectedData.Unprotect(File.ReadAllBytes(path), optionalEntropy: null, DataProtectionScope.CurrentUser);
     }
 
     public void Delete(string name)

@@ -5,6 +5,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Alrefen.Bridge.Core.Signing.Tokens;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Signing.Cng;
 
@@ -49,7 +50,7 @@ public sealed class WindowsCertStoreTokenProvider : ITokenProvider
         var result = new List<TokenCertificate>();
         foreach (var certificate in store.Certificates)
         {
-            if (!certificate.HasPrivateKey || !CertificateUtil.IsRsa(certificate))
+            if (!certificate.HasPrivateKey || !CertificateRules.IsRsa(certificate))
             {
                 certificate.Dispose();
                 continue;

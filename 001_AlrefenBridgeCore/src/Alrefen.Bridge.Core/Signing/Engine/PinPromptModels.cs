@@ -6,7 +6,7 @@ namespace Alrefen.Bridge.Core.Signing.Engine;
 /// <summary>
 /// Why the engine is asking for the token PIN.
 /// </summary>
-public enum PinPromptReason { CardHolder, Admin }
+public enum PinPromptReason { TokenLogin, PerSignature }
 
 public sealed record PinPromptContext(
     TokenInfo Token,

@@ -28,7 +28,7 @@ namespace Alrefen.Bridge.Core.Signing.Engine;
 ///    prompt</b> pres navazany <c>CancellationToken</c> (<c>_lockCts</c>).
 /// 5. <b>Token akce</b> skrz <see cref="ITokenProvider"/>/<see cref="ITokenSession"/>.
 /// 6. <b>Lokalni nezavisla verifikace</b>: po podpisu se podpis overi
-///    certifikatem (<see cref="CertificateUtil.VerifyRs256"/>). Pri selhani se
+///    certifikatem (<see cref="CertificateRules.VerifyRs256"/>). Pri selhani se
 ///    vraci chyba a podpis se NEPOUZIJE.
 /// 7. <b>Skladba JWS</b> = signing input + <c>"."</c> + base64url(podpis).
 /// 8. <b>Server-side self-check</b> pres
@@ -130,7 +130,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
             var certificate = all.FirstOrDefault(c =>
                 string.Equals(c.Sha256Thumbprint, sha256Thumbprint, StringComparison.OrdinalIgnoreCase));
             if (certificate is null)
-                return (null, new SigningRefusal(SignFailureKind.CertificateUnavailable,
+                return (null, new SigningRefusal(SignFailureKind.CertificateNotFound,
                     "the bound certificate is not on any connected token"));
 
             var (session, refusal) = await GetSession(
@@ -144,8 +144,8 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
                 _sessions[certificate.Token.Id] =
                     _sessions[certificate.Token.Id] with { LastUsed = _time.GetUtcNow() };
 
-                if (!CertificateUtil.VerifyRs256(certificate.Certificate, signingInput, signature))
-                    return (null, new SigningRefusal(SignFailureKind.ProofVerificationFailed,
+                if (!CertificateRules.VerifyRs256(certificate.Certificate, signingInput, signature))
+                    return (null, new SigningRefusal(SignFailureKind.LocalVerificationFailed,
                         "the token produced a signature that does not verify with the certificate"));
 
                 return (signature, null);
@@ -363,8 +363,8 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
         if (!decision.Allowed)
         {
             var kind = decision.Reason == SigningRequestRefusalReason.PayloadInvalid
-                ? SignFailureKind.MalformedPayload
-                : SignFailureKind.PolicyDenied;
+                ? SignFailureKind.PayloadInvalid
+                : SignFailureKind.PolicyRefused;
             return SignResult.Refused(request.Id,
                 new SigningRefusal(kind, decision.Message ?? "refused by local policy"));
         }
@@ -403,13 +403,13 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
 
         // 7. Lokalni nezavisla verifikace — nad presne tymiz bytes
         //    signing inputu.
-        if (!CertificateUtil.VerifyRs256(selected.Certificate, inputBytes, signature))
+        if (!CertificateRules.VerifyRs256(selected.Certificate, inputBytes, signature))
         {
             _logger?.Error(
                 "Local RS256 verification FAILED for request {RequestId} on token {Token}",
                 request.Id, selected.Token.Label);
             return SignResult.Refused(request.Id, new SigningRefusal(
-                SignFailureKind.ProofVerificationFailed,
+                SignFailureKind.LocalVerificationFailed,
                 "the token produced a signature that does not verify with the certificate"));
         }
 
@@ -420,7 +420,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
             jws, request.Payload, selected.Sha256Thumbprint);
         if (serverCheck != "ok")
             return SignResult.Refused(request.Id, new SigningRefusal(
-                SignFailureKind.ProofVerificationFailed,
+                SignFailureKind.LocalVerificationFailed,
                 "the finished JWS would not pass the server check: " + serverCheck));
 
         return SignResult.Signed(request.Id, jws, selected.SerialHex);
@@ -448,7 +448,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
                 try
                 {
                     matches.AddRange(provider.ListCertificates(token)
-                        .Where(c => CertificateUtil.SerialsEqual(c.SerialHex, request.CertificateSerial)));
+                        .Where(c => CertificateRules.SerialsEqual(c.SerialHex, request.CertificateSerial)));
                 }
                 catch (TokenException) { /* tento token je v erroru — pokracuj */ }
             }
@@ -464,7 +464,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
                 .Where(c => c.Certificate.RawData.AsSpan().SequenceEqual(parsed.HeaderX5c[0]))
                 .ToList();
             if (before > 0 && matches.Count == 0)
-                return new SigningRefusal(SignFailureKind.PayloadCertificateMismatch,
+                return new SigningRefusal(SignFailureKind.HeaderCertificateMismatch,
                     "header x5c[0] is not the certificate with the requested serial");
         }
 
@@ -475,7 +475,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
             var before = matches.Count;
             matches = matches.Where(c => c.Sha256Thumbprint == bound).ToList();
             if (before > 0 && matches.Count == 0)
-                return new SigningRefusal(SignFailureKind.ProductionCertificateNotBound,
+                return new SigningRefusal(SignFailureKind.CertificateNotBound,
                     "the requested certificate is not the one confirmed for this company");
         }
 
@@ -484,27 +484,27 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
         if (bound is null && request.Environment == SigningEnvironment.Production
             && matches.Count > 0)
             return new SigningRefusal(
-                SignFailureKind.ProductionCertificateNotBound,
+                SignFailureKind.CertificateNotBound,
                 "no certificate has been confirmed for this company yet");
 
         if (matches.Count == 0)
-            return new SigningRefusal(SignFailureKind.CertificateUnavailable,
+            return new SigningRefusal(SignFailureKind.CertificateNotFound,
                 "no token with the requested certificate is present");
         if (matches.Select(c => c.Sha256Thumbprint).Distinct().Count() > 1)
-            return new SigningRefusal(SignFailureKind.AmbiguousCertificateSelection,
+            return new SigningRefusal(SignFailureKind.CertificateAmbiguous,
                 "several different certificates match the requested serial");
 
         var certificate = matches[0];
 
         if (now < certificate.NotBefore || now >= certificate.NotAfter)
-            return new SigningRefusal(SignFailureKind.CertificateInvalid,
+            return new SigningRefusal(SignFailureKind.CertificateNotValid,
                 "the certificate is not valid now");
         if (!certificate.IsSigningCapable)
-            return new SigningRefusal(SignFailureKind.SigningKeyUnavailable,
+            return new SigningRefusal(SignFailureKind.CertificateNotForSigning,
                 "the certificate's KeyUsage does not allow signing");
         // QC je nutny jen v produkci
         if (request.Environment == SigningEnvironment.Production && !certificate.IsQualified)
-            return new SigningRefusal(SignFailureKind.CertificateNotQualified,
+            return new SigningRefusal(SignFailureKind.KeyNotQualified,
                 "the certificate is not a qualified certificate (QcCompliance is required)");
 
         selected = certificate;
@@ -528,7 +528,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
         if (provider is null)
         {
             ClearHeldPin(); // token odpojen: drzeny PIN nesmi prezit
-            return (null, new SigningRefusal(SignFailureKind.TokenNotPresent, "token is not present"));
+            return (null, new SigningRefusal(SignFailureKind.TokenMissing, "token is not present"));
         }
 
         var incorrectSeen = false;
@@ -536,7 +536,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
         {
             var current = Refresh(provider, token);
             if (current is null)
-                return (null, new SigningRefusal(SignFailureKind.TokenNotPresent, "token is not present"));
+                return (null, new SigningRefusal(SignFailureKind.TokenMissing, "token is not present"));
 
             var state = PinStateRefusal(current, incorrectSeen);
             if (state is not null) return (null, state);
@@ -555,7 +555,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
                         PinPromptReason.TokenLogin, attempt, incorrectSeen), ct)
                         .ConfigureAwait(false);
                     if (pin is null)
-                        return (null, new SigningRefusal(SignFailureKind.PinPromptCancelled,
+                        return (null, new SigningRefusal(SignFailureKind.UserCancelled,
                             "the user cancelled the PIN prompt"));
 
                     acquired = provider.Login(current, pin);
@@ -585,7 +585,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
             catch (PromptCancelledByLockException)
             {
                 // zamek zrusil cekajici prompt (navazany CTS)
-                return (null, new SigningRefusal(SignFailureKind.PinPromptCancelled,
+                return (null, new SigningRefusal(SignFailureKind.UserCancelled,
                     "the Bridge was locked while waiting for the PIN"));
             }
         }
@@ -656,7 +656,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
                 : Refresh(provider, certificate.Token);
             if (current is null)
                 throw new SignRefusedException(
-                    new SigningRefusal(SignFailureKind.TokenNotPresent, "token is not present"));
+                    new SigningRefusal(SignFailureKind.TokenMissing, "token is not present"));
 
             var state = PinStateRefusal(current, incorrectSeen);
             if (state is not null) throw new SignRefusedException(state);
@@ -672,7 +672,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
             catch (PromptCancelledByLockException)
             {
                 throw new SignRefusedException(new SigningRefusal(
-                    SignFailureKind.PinPromptCancelled,
+                    SignFailureKind.UserCancelled,
                     "the Bridge was locked while waiting for the PIN"));
             }
 
@@ -680,7 +680,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
             {
                 if (pin is null)
                     throw new SignRefusedException(new SigningRefusal(
-                        SignFailureKind.PinPromptCancelled,
+                        SignFailureKind.UserCancelled,
                         "the user cancelled the PIN prompt"));
 
                 try
@@ -762,7 +762,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
 
     /// <summary>
     /// Zamek/Dispose zrusil cekajici PIN prompt — sign konci refusal
-    /// <see cref="SignFailureKind.PinPromptCancelled"/>.
+    /// <see cref="SignFailureKind.UserCancelled"/>.
     /// </summary>
     private sealed class PromptCancelledByLockException : Exception
     {

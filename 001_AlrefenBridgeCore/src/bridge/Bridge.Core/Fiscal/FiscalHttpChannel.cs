@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Alrefen.Bridge.Core.Signing;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Fiscal;
 
@@ -25,14 +26,14 @@ public sealed class FiscalHttpChannel : IFiscalChannel
 
     private readonly Guid _agentId;
     private readonly string _agentSecret;
-    private readonly Ed25519KeyPair _key;
+    private readonly Ed25519Key _key;
     private readonly FiscalReceiptHeader? _fallbackHeader;
     private readonly HttpClient _http;
 
     // Camel-case wire names via the web defaults.
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
-    public FiscalHttpChannel(Uri apiBaseUrl, Guid agentId, string agentSecret, Ed25519KeyPair key,
+    public FiscalHttpChannel(Uri apiBaseUrl, Guid agentId, string agentSecret, Ed25519Key key,
         FiscalReceiptHeader? fallbackHeader = null, HttpClient? httpClient = null)
     {
         _agentId = agentId;

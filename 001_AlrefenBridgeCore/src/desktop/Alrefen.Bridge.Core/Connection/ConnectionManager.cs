@@ -5,6 +5,7 @@ using Alrefen.Bridge.Core.Generated;
 using Alrefen.Bridge.Core.Http;
 using Alrefen.Bridge.Core.Signing;
 using Serilog;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Connection;
 
@@ -25,7 +26,7 @@ public sealed class ConnectionManager : IAsyncDisposable
     private readonly Uri _apiBaseUrl;
     private readonly Guid _agentId;
     private readonly string _agentSecret;
-    private readonly Ed25519KeyPair _key;
+    private readonly Ed25519Key _key;
     private readonly ISigningRequestHandler _handler;
     private readonly HttpClient _http;
     private readonly BackoffPolicy _backoff;
@@ -43,7 +44,7 @@ public sealed class ConnectionManager : IAsyncDisposable
         Uri apiBaseUrl,
         Guid agentId,
         string agentSecret,
-        Ed25519KeyPair key,
+        Ed25519Key key,
         ISigningRequestHandler handler,
         HttpClient? httpClient = null,
         BackoffPolicy? backoff = null,

@@ -3,6 +3,7 @@ using System.Text.Json;
 using Alrefen.Bridge.Core.Generated;
 using Alrefen.Bridge.Core.Http;
 using Alrefen.Bridge.Core.Signing;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Policy;
 
@@ -12,13 +13,13 @@ public sealed class AgentPolicyClient : IServerPolicySource
     private readonly HttpClient _http;
     private readonly Guid _agentId;
     private readonly string _agentSecret;
-    private readonly Ed25519KeyPair _key;
+    private readonly Ed25519Key _key;
 
     public AgentPolicyClient(
         HttpClient http,
         Guid agentId,
         string agentSecret,
-        Ed25519KeyPair key)
+        Ed25519Key key)
     {
         _http = http;
         _agentId = agentId;

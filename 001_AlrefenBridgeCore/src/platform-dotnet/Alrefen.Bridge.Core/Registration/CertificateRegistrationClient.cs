@@ -17,13 +17,13 @@ public sealed class CertificateRegistrationClient
     private readonly HttpClient _http;
     private readonly Guid _agentId;
     private readonly string _agentSecret;
-    private readonly Ed25519KeyPair _key;
+    private readonly Ed25519Key _key;
 
     public CertificateRegistrationClient(
         HttpClient http,
         Guid agentId,
         string agentSecret,
-        Ed25519KeyPair key)
+        Ed25519Key key)
     {
         _http = http;
         _agentId = agentId;
@@ -62,14 +62,14 @@ public sealed class CertificateRegistrationClient
                 var view = await response.Content.ReadFromJsonAsyncSafe<AgentCertificateView>(ct)
                     .ConfigureAwait(false);
                 return new CertificateRegistrationOutcome(
-                    AlreadyRegistered: true,
+                    Success: true,
                     View: view,
                     StatusCode: response.StatusCode);
             }
 
             var problem = await response.Content.ReadFromJsonAsyncSafe<ProblemBody>(ct).ConfigureAwait(false);
             return new CertificateRegistrationOutcome(
-                AlreadyRegistered: false,
+                Success: false,
                 StatusCode: response.StatusCode,
                 ErrorCode: problem?.Code,
                 ErrorMessage: problem?.Detail ?? problem?.Message ?? problem?.Title);
@@ -77,14 +77,14 @@ public sealed class CertificateRegistrationClient
         catch (HttpRequestException ex)
         {
             return new CertificateRegistrationOutcome(
-                AlreadyRegistered: false,
+                Success: false,
                 ErrorCode: "network",
                 ErrorMessage: ex.Message);
         }
         catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
         {
             return new CertificateRegistrationOutcome(
-                AlreadyRegistered: false,
+                Success: false,
                 ErrorCode: "timeout",
                 ErrorMessage: ex.Message);
         }

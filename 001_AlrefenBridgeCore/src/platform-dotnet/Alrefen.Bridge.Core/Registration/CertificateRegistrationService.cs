@@ -74,7 +74,7 @@ public sealed class CertificateRegistrationService
                 refusal?.Kind);
             return new CertificateRegistrationResult(
                 companyId,
-                refusal?.Kind == Alrefen.Signing.SignFailureKind.PinRequired
+                refusal?.Kind == Alrefen.Signing.SignFailureKind.UserCancelled
                     ? CertificateRegistrationState.PinRequired
                     : CertificateRegistrationState.SigningFailed,
                 ErrorMessage: refusal?.Message);

@@ -4,6 +4,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Alrefen.Bridge.Core.Signing.Tokens;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Signing.SoftPfx;
 
@@ -58,7 +59,7 @@ public sealed class PfxTokenProvider : ITokenProvider
         var certs = new List<TokenCertificate>();
         foreach (var x in collection)
         {
-            if (x.HasPrivateKey && CertificateUtil.IsRsa(x))
+            if (x.HasPrivateKey && CertificateRules.IsRsa(x))
                 certs.Add(new TokenCertificate(
                     token,
                     x,

@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Alrefen.Signing;
 
 namespace Alrefen.Bridge.Core.Signing.Tokens;
 
@@ -27,10 +28,10 @@ public sealed class TokenCertificate(
     public DateTimeOffset NotBefore => new(Certificate.NotBefore.ToUniversalTime());
     public DateTimeOffset NotAfter => new(Certificate.NotAfter.ToUniversalTime());
 
-    public bool IsSigningCapable => CertificateUtil.IsSigningCapable(Certificate);
-    public bool IsQualifiedSscd => CertificateUtil.IsQualifiedSscd(Certificate);
+    public bool IsSigningCapable => CertificateRules.IsSigningCapable(Certificate);
+    public bool IsQualifiedSscd => CertificateRules.IsQualifiedSscd(Certificate);
 
-    public bool IsQualified => CertificateUtil.IsQualified(Certificate);
+    public bool IsQualified => CertificateRules.IsQualified(Certificate);
 
     /// <summary>
     /// True when the private key lives on a hardware token that is trusted:

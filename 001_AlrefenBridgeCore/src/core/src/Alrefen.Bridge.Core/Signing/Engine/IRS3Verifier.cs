@@ -99,7 +99,7 @@ public static class SignFailure
         Signing.Tokens.TokenErrorKind.UserCancelled => SignFailureKind.UserCancelled,
         Signing.Tokens.TokenErrorKind.KeyNotFound => SignFailureKind.KeyNotFound,
         Signing.Tokens.TokenErrorKind.MechanismUnsupported => SignFailureKind.MechanismUnsupported,
-        _ => SignFailureKind.Crypto,
+        _ => SignFailureKind.DeviceError,
     };
 }
 

@@ -1,0 +1,3 @@
+namespace Alrefen.Bridge.Core.Ipc;
+
+public enum ConfirmationOutcome { Accepted, Declined }

@@ -1,0 +1,23 @@
+using Alrefen.Bridge.Core.Generated;
+
+namespace Alrefen.Bridge.Core.Signing.Engine;
+
+public interface ISigningEngine
+{
+    /// <summary>Verifies, decides and signs one request; a refusal is a result, not an exception.</summary>
+    Task<SignResult> Sign(SigningRequest request, CancellationToken ct);
+}
+
+public interface IServerClockDrift
+{
+    /// <summary>Local clock minus server clock; null until observed.</summary>
+    TimeSpan? CurrentDrift { get; }
+}
+
+public sealed partial class SigningEngine
+{
+    private sealed partial class SignRefusedException
+    {
+        public SignRefusedException(SigningRefusal refusal) : base(refusal.Message) => Refusal = refusal;
+    }
+}
