@@ -370,7 +370,7 @@ public class App : Application
         if (service is null)
         {
             RegistrationResults[companyId] = new CertificateRegistrationResult(
-                companyId, CertificateRegistrationState.NetworkFailed, null, "network", "Alrefen Bridge is not connected");
+                companyId, CertificateRegistrationState.ServerRefused, null, "network", "Alrefen Bridge is not connected");
             _mainWindow?.Render();
             return;
         }
@@ -391,7 +391,7 @@ public class App : Application
         {
             _logger?.Warning(ex, "Alrefen Bridge: certificate registration failed unexpectedly");
             RegistrationResults[companyId] = new CertificateRegistrationResult(
-                companyId, CertificateRegistrationState.NetworkFailed, null, "network", ex.Message);
+                companyId, CertificateRegistrationState.ServerRefused, null, "network", ex.Message);
         }
         finally
         {
@@ -453,11 +453,11 @@ public class App : Application
         return result?.State switch
         {
             CertificateRegistrationState.TokenNotPresent => (BridgeStrings.Get("reg.token_not_present", locale), false),
-            CertificateRegistrationState.ProofFailed => (BridgeStrings.Get("reg.signing_failed", locale), false),
-            CertificateRegistrationState.NetworkFailed when result!.HttpStatus is null
+            CertificateRegistrationState.SigningFailed => (BridgeStrings.Get("reg.signing_failed", locale), false),
+            CertificateRegistrationState.ServerRefused when result!.HttpStatus is null
                 => (BridgeStrings.Get("reg.offline", locale)
                     + (string.IsNullOrWhiteSpace(result.ErrorMessage) ? "" : $" ({result.ErrorMessage})"), false),
-            CertificateRegistrationState.NetworkFailed
+            CertificateRegistrationState.ServerRefused
                 => ($"{BridgeStrings.Get("reg.rejected", locale)} ({result!.HttpStatus}"
                     + (string.IsNullOrWhiteSpace(result.ErrorMessage) ? ")" : "): " + result.ErrorMessage), false),
             _ => (BridgeStrings.Get("reg.not_registered", locale), false),
@@ -469,7 +469,7 @@ public class App : Application
         Uri apiBaseUrl,
         Guid agentId,
         string agentSecret,
-        Alrefen.Bridge.Core.Signing.Ed25519KeyPair key,
+        Alrefen.Signing.Ed25519Key key,
         ILogger? logger)
     {
         try
@@ -522,7 +522,7 @@ public class App : Application
 
             var agentId = config.AgentId!.Value;
             var agentSecret = System.Text.Encoding.UTF8.GetString(secret);
-            var key = Ed25519KeyPair.FromSeed(seed);
+            var key = Alrefen.Signing.Ed25519Key.FromSeed(seed);
 
             var apiBaseUrl = new Uri(config.ApiBaseUrl);
             var providers = TokenDiscovery.Discover(Pkcs11ModuleCatalog.LoadForUser(config), logger: logger);
@@ -548,7 +548,7 @@ public class App : Application
             var configStore = new BridgeConfigStore();
             var policy = new SigningPolicy(
                 configProvider: () => configStore.Load(),
-                prompt: new AvaloniaConfirmationPrompt(),
+                confirmationPrompt: new AvaloniaConfirmationPrompt(),
                 logger: logger,
                 serverPolicy: observedSource,
                 autoSignLog: AutoSignLog);
@@ -570,7 +570,7 @@ public class App : Application
             engine.HeldPinChanged += () => Avalonia.Threading.Dispatcher.UIThread.Post(PublishStatus);
 
             var handler = new SigningRequestHandler(apiBaseUrl, agentId, agentSecret, key, engine, logger: logger);
-            var connectionManager = new ConnectionManager(apiBaseUrl, agentId, agentSecret, key, handler, logger: logger, drift: drift);
+            var connectionManager = new ConnectionManager(apiBaseUrl, agentId, agentSecret, key, handler, logger: logger, clockDrift: drift);
 
             _signingEngine = engine;
             _connectionManager = connectionManager;
@@ -610,10 +610,10 @@ public class App : Application
             case ConnectionState.Connecting:
                 statusText = BridgeStrings.Get("status.connecting", locale);
                 break;
-            case ConnectionState.Connected:
+            case ConnectionState.ConnectedWebSocket:
                 statusText = BridgeStrings.Get("status.connected", locale);
                 break;
-            case ConnectionState.ConnectedViaLongPoll:
+            case ConnectionState.ConnectedLongPoll:
                 statusText = BridgeStrings.Get("status.connected_long_poll", locale);
                 break;
             case ConnectionState.Reconnecting:

@@ -1,5 +1,6 @@
 using System.Text;
 using Avalonia.Controls;
+using Alrefen.Bridge.Core;
 using Alrefen.Bridge.Core.Config;
 using Alrefen.Bridge.Core.Generated;
 using Alrefen.Bridge.Core.Localization;

@@ -214,13 +214,13 @@ public partial class MainWindow : Window
         var check = Pkcs11ModuleCompatibility.Check(path);
         switch (check)
         {
-            case Pkcs11ModuleCheck.Ok:
+            case Pkcs11ModuleCheck.Compatible:
                 break;
-            case Pkcs11ModuleCheck.NotPkcs11Library:
+            case Pkcs11ModuleCheck.NotALibrary:
                 await MessageWindow.ShowAsync(BridgeStrings.Get("token_library.rejected_title", _locale),
                     BridgeStrings.Get("token_library.not_a_library", _locale), _locale, this).ConfigureAwait(true);
                 return;
-            case Pkcs11ModuleCheck.ArchitectureMismatch:
+            case Pkcs11ModuleCheck.WrongArchitecture:
                 await MessageWindow.ShowAsync(BridgeStrings.Get("token_library.rejected_title", _locale),
                     BridgeStrings.Get("token_library.wrong_architecture", _locale), _locale, this).ConfigureAwait(true);
                 return;
