@@ -23,6 +23,7 @@ public static class StubServer
         var tenantPath = builder.Configuration["tenant"] ?? Path.Combine(AppContext.BaseDirectory, "tenant.json");
         var tenant = JsonSerializer.Deserialize<TenantFile>(File.ReadAllText(tenantPath))!;
         builder.Services.AddSingleton(new StubState(tenant, args.Contains(RefuseWebSocketOption)));
+        builder.WebHost.UseShutdownTimeout(TimeSpan.FromSeconds(1)); // open streams and long-polls do not hold up a stop
         var app = builder.Build();
         app.UseWebSockets();
         app.Use(AuthenticateAgentAsync);

@@ -96,7 +96,7 @@ public sealed class ScreenTests
         var texts = Texts(Main(store));
 
         Assert.Contains("Demo Tenant", texts);
-        Assert.Contains("Alrefen Bridge — starting…", texts);
+        Assert.Contains(App.DisplayStatusText, texts);
         Assert.Contains("Alrefen Demo (4030999123456)", texts);
         Assert.Contains("Certificate: aaaaaaaa…12345678", texts);
         Assert.Contains("Registered — activate it in the console", texts);

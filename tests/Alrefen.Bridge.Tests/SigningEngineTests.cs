@@ -116,7 +116,7 @@ public sealed class SigningEngineTests
     {
         var provider = SoftHsm.Provider();
 
-        var token = Assert.Single(provider.List(), t => t.Label == "Alrefen Test Token");
+        var token = Assert.Single(provider.List());
         var certificates = provider.ListCertificates(token);
 
         Assert.Equal(("Alrefen Test Token", true, false, KeyProtection.Software),

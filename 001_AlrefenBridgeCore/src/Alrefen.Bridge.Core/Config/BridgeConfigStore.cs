@@ -13,7 +13,8 @@ public sealed class BridgeConfigStore
     public BridgeConfigStore(string? path = null)
     {
         Path = path ?? System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Alrefen", "Bridge", "config.json");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "Alrefen", "Bridge", "config.json");
     }
 
     public string Path { get; }

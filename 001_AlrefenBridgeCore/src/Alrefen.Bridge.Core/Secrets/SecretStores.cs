@@ -10,7 +10,10 @@ namespace Alrefen.Bridge.Core.Secrets;
 public static class SecretStores
 {
     /// <summary>True when a secret store exists for the current operating system.</summary>
-    public static bool IsSupported => OperatingSystem.IsWindows() || OperatingSystem.IsMacOS();
+    public static bool IsSupported => OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() || HostStore is not null;
+
+    /// <summary>A store the host supplies where the operating system has none; used only there.</summary>
+    public static ISecretStore? HostStore { get; set; }
 
     /// <summary>Picks the secret store for the current operating system.</summary>
     public static ISecretStore CreateDefault()
@@ -23,6 +26,11 @@ public static class SecretStores
         if (OperatingSystem.IsMacOS())
         {
             return new KeychainSecretStore();
+        }
+
+        if (HostStore is not null)
+        {
+            return HostStore;
         }
 
         throw new PlatformNotSupportedException(

@@ -67,8 +67,8 @@ public sealed class Pkcs11TokenProvider : ITokenProvider
         }
     }
 
-    public IEnumerable<TokenInfo> List() =>
-        Call("slot listing", () => _library.GetSlotList(SlotsType.WithTokenPresent).Select(ToInfo).ToList());
+    /// <summary>The initialised tokens present now; a blank token holds nothing to sign with.</summary>
+    public IEnumerable<TokenInfo> List() => Call("slot listing", () => Present().Select(present => present.Info).ToList());
 
     public IReadOnlyList<TokenCertificate> ListCertificates(TokenInfo token) => Call("certificate listing", () =>
     {
@@ -120,13 +120,18 @@ public sealed class Pkcs11TokenProvider : ITokenProvider
         return new Session(token, session);
     });
 
+    private IEnumerable<(ISlot Slot, TokenInfo Info)> Present() =>
+        from slot in _library.GetSlotList(SlotsType.WithTokenPresent)
+        let info = slot.GetTokenInfo()
+        where info.TokenFlags.TokenInitialized
+        select (slot, ToInfo(info));
+
     private ISlot SlotOf(TokenInfo token) =>
-        _library.GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault(slot => ToInfo(slot).Id == token.Id)
+        Present().FirstOrDefault(present => present.Info.Id == token.Id).Slot
         ?? throw new TokenException(TokenErrorKind.TokenMissing, $"token {token.Label} is not present");
 
-    private TokenInfo ToInfo(ISlot slot)
+    private TokenInfo ToInfo(ITokenInfo info)
     {
-        var info = slot.GetTokenInfo();
         var flags = info.TokenFlags;
         return new TokenInfo
         {
