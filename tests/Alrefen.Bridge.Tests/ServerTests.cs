@@ -101,7 +101,7 @@ public sealed class ServerTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task SigningRequest_ReachesTheAgent_IsSignedOnTheToken_AndTheServerAcceptsTheJws(bool refuseWebSocket)
+    public async Task SigningRequests_ReachTheAgent_AreSignedOrRefused_AndTheServerRecordsTheOutcome(bool refuseWebSocket)
     {
         await using var server = await StartAsync(refuseWebSocket ? [StubServer.RefuseWebSocketOption] : []);
         var paired = await PairAsync(server);
@@ -118,19 +118,24 @@ public sealed class ServerTests
             clockDrift: drift, transport: new ConnectionTransportOptions { MinFailuresBeforeLongPoll = 2, FallbackWindow = TimeSpan.Zero });
         manager.StateChanged += states.Add;
         manager.Start();
-        var created = await (await server.Http.PostAsJsonAsync("/stub/signing-requests", new
+        async Task<JsonObject> HandledAsync(object body)
         {
-            companyId = Company, purpose = "status", fields = new { euid = "EU-1", dateFrom = "2026-01-01" },
-        })).Content.ReadFromJsonAsync<JsonObject>();
+            var created = await (await server.Http.PostAsJsonAsync("/stub/signing-requests", body)).Content.ReadFromJsonAsync<JsonObject>();
+            JsonObject? record = null;
+            for (var i = 0; i < 200 && record?["state"]?.GetValue<string>() is not ("signed" or "refused"); i++)
+            {
+                await Task.Delay(50);
+                record = await server.Http.GetFromJsonAsync<JsonObject>($"/stub/signing-requests/{created!["id"]}");
+            }
 
-        JsonObject? record = null;
-        for (var i = 0; i < 200 && record?["state"]?.GetValue<string>() is not ("signed" or "refused"); i++)
-        {
-            await Task.Delay(50);
-            record = await server.Http.GetFromJsonAsync<JsonObject>($"/stub/signing-requests/{created!["id"]}");
+            return record!;
         }
 
-        Assert.Equal(("signed", "ok"), (record!["state"]!.GetValue<string>(), record["verdict"]!.GetValue<string>()));
+        var read = await HandledAsync(new { companyId = Company, purpose = "status", fields = new { euid = "EU-1", dateFrom = "2026-01-01" } });
+        var unconfirmedWrite = await HandledAsync(new { companyId = Company, purpose = "send", fields = new { document = new { } } });
+
+        Assert.Equal(("signed", "ok"), (read["state"]!.GetValue<string>(), read["verdict"]!.GetValue<string>()));
+        Assert.Equal(("refused", "policy"), (unconfirmedWrite["state"]!.GetValue<string>(), unconfirmedWrite["refusalReason"]!.GetValue<string>()));
         Assert.Contains(refuseWebSocket ? ConnectionState.ConnectedLongPoll : ConnectionState.ConnectedWebSocket, states);
         Assert.NotNull(drift.CurrentDrift);
     }
