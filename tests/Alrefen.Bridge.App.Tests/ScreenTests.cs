@@ -19,6 +19,7 @@ using Alrefen.Bridge.Core.Signing.Engine;
 using Alrefen.Bridge.Core.Signing.Tokens;
 
 [assembly: AvaloniaTestApplication(typeof(Alrefen.Bridge.App.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)] // the screens share one dispatcher and one list of opened windows
 
 namespace Alrefen.Bridge.App.Tests;
 
