@@ -1,7 +1,8 @@
 // Stand-in for the operator's USB signing token: a SoftHSM2 token (Debian's softhsm2) holding an
 // RSA key with its X.509 certificate, and a second key whose certificate carries the qualified
-// statements (QcCompliance, QcSSCD), each pair under one CKA_ID. The private keys are not private
-// objects, as on a smart card read through OpenSC, so the certificates list before the PIN is given.
+// statements (QcCompliance, QcSSCD), each pair under one CKA_ID. The private keys are private objects
+// (CKA_PRIVATE true), as vendor token software and `softhsm2-util --import` make them: they stay hidden
+// until the PIN is given, while the certificates list before it.
 using System.Diagnostics;
 using System.Formats.Asn1;
 using System.Runtime.InteropServices;
@@ -78,7 +79,7 @@ public static class SoftHsmTokenMaker
 
         session.CreateObject([
             A(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY), A(CKA.CKA_KEY_TYPE, CKK.CKK_RSA), A(CKA.CKA_TOKEN, true),
-            A(CKA.CKA_PRIVATE, false), A(CKA.CKA_SENSITIVE, true), A(CKA.CKA_SIGN, true), A(CKA.CKA_ID, id), A(CKA.CKA_LABEL, name),
+            A(CKA.CKA_PRIVATE, true), A(CKA.CKA_SENSITIVE, true), A(CKA.CKA_SIGN, true), A(CKA.CKA_ID, id), A(CKA.CKA_LABEL, name),
             A(CKA.CKA_MODULUS, p.Modulus!), A(CKA.CKA_PUBLIC_EXPONENT, p.Exponent!), A(CKA.CKA_PRIVATE_EXPONENT, p.D!),
             A(CKA.CKA_PRIME_1, p.P!), A(CKA.CKA_PRIME_2, p.Q!), A(CKA.CKA_EXPONENT_1, p.DP!), A(CKA.CKA_EXPONENT_2, p.DQ!),
             A(CKA.CKA_COEFFICIENT, p.InverseQ!),

@@ -1,11 +1,14 @@
+using System.Security.Cryptography;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Alrefen.Bridge.App.Dialogs;
-using Alrefen.Bridge.Core.Localization;
+using Alrefen.Bridge.Core.Config;
 using Alrefen.Bridge.Core.Secrets;
 using Alrefen.Stubs.Api;
+using Alrefen.Stubs.SoftHsm;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -27,36 +30,53 @@ public sealed class StartPathTests
     }
 
     [AvaloniaFact]
-    public async Task PairingIntoTheStandInStore_LetsTheSigningAgentStartAndConnect()
+    public async Task PairingFromTheMainWindow_ConnectsAndShowsTheServerAnswer_AndInTheTrayThePinPromptRegistersTheCertificate()
     {
         var home = Path.Combine(Path.GetTempPath(), "alrefen-home-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
         Environment.SetEnvironmentVariable("ALREFEN_STUB_SECRETS", Path.Combine(home, "secrets"));
         StartupHook.Initialize();
+        var qualified = SoftHsmTokenMaker.Create(Path.Combine(home, "token"), "1234")[1];
         await using var server = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         await server.StartAsync();
         var address = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        var owner = new Window();
-        owner.Show();
+        new BridgeConfigStore().Save(new BridgeConfig { ApiBaseUrl = address, Pkcs11Modules = [SoftHsmTokenMaker.ModulePath] });
+        var opened = new List<Window>();
+        Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
 
-        var paired = PairingFlow.RunAsync(address, Locale.En, owner);
-        var codeWindow = owner.OwnedWindows.OfType<PairingCodeInputWindow>().Single();
+        App.ShowMainWindow();
+        var main = opened.OfType<MainWindow>().Single();
+        Click(main, "Pair with Alrefen");
+        var codeWindow = main.OwnedWindows.OfType<PairingCodeInputWindow>().Single();
         codeWindow.GetLogicalDescendants().OfType<TextBox>().Single().Text = "ABCD-EFGH";
-        codeWindow.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Continue")
-            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        await WaitFor(() => owner.OwnedWindows.OfType<PairingConfirmationWindow>().Any());
-        owner.OwnedWindows.OfType<PairingConfirmationWindow>().Single().GetLogicalDescendants().OfType<Button>()
-            .Single(b => b.Content as string == "Pair").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        Assert.True(await paired);
+        Click(codeWindow, "Continue");
+        await WaitFor(() => main.OwnedWindows.OfType<PairingConfirmationWindow>().Any());
+        Click(main.OwnedWindows.OfType<PairingConfirmationWindow>().Single(), "Pair");
+        await WaitFor(() => App.CurrentState.StatusText == "Alrefen Bridge — connected");
+        await WaitFor(() => main.GetLogicalDescendants().OfType<TextBlock>()
+            .Any(t => t.Text?.StartsWith("Not available: the account owner has not allowed automatic signing") == true));
         Assert.NotNull(SecretStores.CreateDefault().Load("device-key"));
 
+        // The window closed to the tray: the PIN prompt for the registration proof opens on its own.
+        var company = Guid.Parse("8a4d1c52-6f0e-4e3b-9c1a-2b7f5e9d0a11");
+        new CompanyCertificateBindings().SetBinding(company, Convert.ToHexStringLower(SHA256.HashData(qualified.RawData)));
+        main.Close();
+        Assert.False(main.IsVisible);
         await App.RefreshSigningAgentAsync();
-        Assert.NotEqual("Alrefen Bridge — paired (Windows or macOS required)", App.CurrentState.StatusText);
-        await WaitFor(() => App.CurrentState.StatusText == "Alrefen Bridge — connected");
+        await WaitFor(() => opened.OfType<PinPromptWindow>().Any());
+        var pin = opened.OfType<PinPromptWindow>().Single();
+        Assert.Null(pin.Owner);
+        pin.KeyTextInput("1234");
+        Click(pin, "OK");
+        await WaitFor(() => new CompanyCertificateBindings().IsRegistered(company));
 
         File.Delete(Path.Combine(home, "config", "Alrefen", "Bridge", "config.json"));
         await App.RefreshSigningAgentAsync();
         Assert.Equal("Alrefen Bridge — not paired", App.CurrentState.StatusText);
     }
+
+    private static void Click(Window window, string content) =>
+        window.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == content)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 }

@@ -12,8 +12,8 @@ namespace Alrefen.Bridge.Core.Signing.Pkcs11;
 
 /// <summary>
 /// <see cref="ITokenProvider"/> over one PKCS#11 module: every slot with a token present, the X.509
-/// certificates that have a private key under the same CKA_ID, and CKM_RSA_PKCS signatures over the
-/// SHA-256 DigestInfo.
+/// certificates that have a private key under the same CKA_ID (every one while the token hides its
+/// private keys until login), and CKM_RSA_PKCS signatures over the SHA-256 DigestInfo.
 /// </summary>
 public sealed class Pkcs11TokenProvider : ITokenProvider
 {
@@ -83,7 +83,7 @@ public sealed class Pkcs11TokenProvider : ITokenProvider
         {
             var values = session.GetAttributeValue(handle, [CKA.CKA_ID, CKA.CKA_VALUE]);
             var id = values[0].GetValueAsByteArray() ?? [];
-            if (keyIds.Contains(Convert.ToHexString(id)))
+            if (keyIds.Count == 0 || keyIds.Contains(Convert.ToHexString(id)))
             {
                 result.Add(new TokenCertificate(token,
                     X509CertificateLoader.LoadCertificate(values[1].GetValueAsByteArray()), id, _module.KeyProtection));

@@ -168,7 +168,7 @@ public class App : Application
         PublishStatus();
 
         // Прапорці сервера й реєстрацію сертифікатів запускаємо у фоні: старт агента від них не залежить.
-        _ = RefreshServerAutoSignFlagAsync();
+        _ = RefreshAutoSignSectionAfterCheckAsync();
         _ = RegisterPendingCertificatesAsync();
     }
 
@@ -553,7 +553,7 @@ public class App : Application
                 serverPolicy: observedSource,
                 autoSignLog: AutoSignLog);
 
-            Func<Avalonia.Controls.Window?> mainWindowRef = () => _mainWindow;
+            Func<Avalonia.Controls.Window?> mainWindowRef = () => _mainWindow is { IsVisible: true } ? _mainWindow : null;
             var pinPrompt = new AvaloniaPinPrompt(mainWindowRef);
             var bindings = new CompanyCertificateBindings();
             var signingOptions = new SigningEngineOptions
