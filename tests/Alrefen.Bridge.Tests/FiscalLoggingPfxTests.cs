@@ -85,7 +85,7 @@ public sealed class FiscalLoggingPfxTests
         Directory.CreateDirectory(directory);
         var jws = "eyJhbGciOiJSUzI1NiJ9aaaaaaaa.eyJyZXF1ZXN0VGltZXN0YW1wIjoi.c2lnbmF0dXJlc2lnbmF0dXJlc2ln";
         File.WriteAllText(Path.Combine(directory, "bridge-1.log"),
-            $"Authorization: Agent {Guid.NewGuid()}.s3cret jws {jws} sig t=1700000000,sig=abc_- \"agentSecret\":\"xyz\" pin 123456 kept");
+            $"Authorization: Agent {Guid.NewGuid()}.s3cret jws {jws} sig t=1700000000,sig=abc_- \"agentSecret\":\"xyz\" {{\"password\":\"correct horse, battery\"}} pin 123456 kept");
         var zip = Path.Combine(directory, "bundle.zip");
 
         LogBundle.Create(directory, zip);
@@ -96,6 +96,7 @@ public sealed class FiscalLoggingPfxTests
         Assert.DoesNotContain(jws, text);
         Assert.DoesNotContain("sig=abc", text);
         Assert.DoesNotContain("xyz", text);
+        Assert.DoesNotContain("horse", text);
         Assert.DoesNotContain("123456", text);
         Assert.EndsWith("kept", text);
     }

@@ -24,7 +24,9 @@ public static class LogBundle
 
         foreach (var file in Directory.EnumerateFiles(logDirectory, "*.log"))
         {
-            var sanitized = LogRedactor.Redact(File.ReadAllText(file));
+            // the running bridge's shared file sink keeps today's log open for writing
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            var sanitized = LogRedactor.Redact(reader.ReadToEnd());
             var entry = archive.CreateEntry(Path.GetFileName(file));
             using var writer = new StreamWriter(entry.Open());
             writer.Write(sanitized);

@@ -28,7 +28,7 @@ public static class LogRedactor
     private static readonly Regex BearerToken = new(@"Bearer\s+\S+", RegexOptions.Compiled);
 
     private static readonly Regex SecretField = new(
-        @"(?<key>""?(?:pin|password|secret|agentSecret|privateKey|private_key|deviceKeySeed)""?\s*[:=]\s*)(?<quote>""?)(?<value>[^"",\s}]+)\k<quote>",
+        @"(?<key>""?(?:pin|password|secret|agentSecret|privateKey|private_key|deviceKeySeed)""?\s*[:=]\s*)(?:""(?<value>(?:[^""\\]|\\.)+)""|(?<value>[^"",\s}]+))",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex PinNearby = new(@"\bpin\b\D{0,3}\d{4,8}\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
