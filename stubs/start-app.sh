@@ -5,8 +5,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build -v q -nologo stubs/SecretStoreHook/SecretStoreHook.csproj >/dev/null
-dotnet build -v q -nologo 003_app/Alrefen.Bridge.App.csproj >/dev/null
+dotnet build -v q -nologo src/Alrefen.Bridge.App/Alrefen.Bridge.App.csproj >/dev/null
 export DOTNET_STARTUP_HOOKS="$PWD/stubs/SecretStoreHook/bin/Debug/net10.0/SecretStoreHook.dll"
-app=("$PWD/003_app/bin/Debug/net10.0/Alrefen.Bridge.App" "$@")   # the apphost, as an installed copy runs
+app=("$PWD/src/Alrefen.Bridge.App/bin/Debug/net10.0/Alrefen.Bridge.App" "$@")   # the apphost, as an installed copy runs
 if [ -n "${DISPLAY:-}" ]; then exec "${app[@]}"; fi
 exec xvfb-run -a -s "-screen 0 1280x900x24" "${app[@]}"
