@@ -37,7 +37,7 @@ public sealed class ConnectionManager : IAsyncDisposable
     private CancellationTokenSource? _cts;
     private Task? _runTask;
 
-    /// <summary>Notifies the UI's status LEDs about the connection mode (Phase 1.1); ADR 2026-10-ux-states-and-status-leds.md.</summary>
+    /// <summary>Notifies the UI's status LEDs about the connection mode; ADR 2026-10-ux-states-and-status-leds.md.</summary>
     public event Action<ConnectionState>? StateChanged;
 
     public ConnectionManager(
@@ -65,7 +65,7 @@ public sealed class ConnectionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// Estimate of the server drift from this machine's clock; null = no observation yet. Phase 1.2 (observe only).
+    /// Estimate of the server drift from this machine's clock; null = no observation yet (observe only).
     /// </summary>
     public ServerClockDrift? ClockDrift => _clockDrift;
 
@@ -213,7 +213,7 @@ public sealed class ConnectionManager : IAsyncDisposable
         // signed by agent (FORMAT.md): verified by the server upon handshake.
         socket.Options.SetRequestHeader("Alrefen-Agent-Signature", AgentSignatureHeader.Build(_key, "GET", path));
         // we read the HTTP response headers of the upgrade (to the point of 101 Switching Protocols) —
-        // we selectively observe the Date for ServerClockDrift (Phase 1.2); it will not read anything else from them.
+        // we selectively observe the Date for ServerClockDrift; it will not read anything else from them.
         if (_clockDrift is not null) socket.Options.CollectHttpResponseDetails = true;
 
         await socket.ConnectAsync(wsUri, ct).ConfigureAwait(false);

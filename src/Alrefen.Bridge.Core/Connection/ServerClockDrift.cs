@@ -4,7 +4,7 @@ using Alrefen.Bridge.Core.Signing.Engine;
 namespace Alrefen.Bridge.Core.Connection;
 
 /// <summary>
-/// Phase 1.2 — server clock drift estimate (out of band): it uses the Date response header that the LP-poll and the WebSocket
+/// Server clock drift estimate (out of band): it uses the Date response header that the LP-poll and the WebSocket
 /// upgrade actually return (RFC 7231 IMF-fixdate, the reproducible formatting is "r"), no NTP. The value is observational
 /// only: the policies of the processing layer are NOT changed depending on it. Thread-safe: the long-poll loop and the
 /// WebSocket upgrade write in parallel, the writer is `Interlocked`.

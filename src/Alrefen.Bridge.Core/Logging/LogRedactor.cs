@@ -7,7 +7,7 @@ namespace Alrefen.Bridge.Core.Logging;
 /// compact-serialization triple (the request signature), a <c>Bearer</c> token, a challenge code, or a
 /// human-readable secret/pin field — none of those ever leave the machine in plain text.
 ///
-/// Also covers this slice's own shapes: the signed request header value this tool renders as
+/// Also covers the bridge's own shapes: the signed request header value this tool renders as
 /// <c>Authorization: Agent &lt;id&gt;.&lt;t=…,sig=…&gt;</c>, and the raw <c>sig=…</c> field.
 /// </summary>
 public static class LogRedactor

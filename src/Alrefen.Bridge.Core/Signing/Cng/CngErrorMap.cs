@@ -4,7 +4,7 @@ using Alrefen.Bridge.Core.Signing.Tokens;
 namespace Alrefen.Bridge.Core.Signing.Cng;
 
 /// <summary>
-/// Mapping of Windows CNG / PC/SC errors onto <see cref="TokenErrorKind"/> (M-R24).
+/// Mapping of Windows CNG / PC/SC errors onto <see cref="TokenErrorKind"/>.
 /// Card-minidriver operations — certificate read and signing — surface PIN/card errors through the CNG
 /// provider as PC/SC <c>SCARD_E_* / SCARD_W_*</c> HRESULTs; NTE codes cover generic CryptoAPI/CNG failures.
 /// Anything unrecognized is a device-level error, never guessed onto an identical-looking kind.

@@ -6,7 +6,7 @@ using Alrefen.Signing;
 namespace Alrefen.Bridge.Core.Signing.Confirmation;
 
 /// <summary>
-/// Projects a <see cref="SigningRequest"/>'s opaque payload into operator-facing rows (M-R52). Read-only and
+/// Projects a <see cref="SigningRequest"/>'s opaque payload into operator-facing rows. Read-only and
 /// defensive: any payload shape it cannot interpret yields a non-throwing
 /// <see cref="SigningConfirmationSummary"/> with <see cref="SigningConfirmationSummary.IsParseable"/> false,
 /// never an exception (a fetched payload is untrusted).
@@ -195,7 +195,7 @@ public static class SigningConfirmationParser
     }
 
     /// <summary>
-    /// M-R66 — Alrefen-side display context for the Accept/Reject confirmation. Rows are taken ONLY when
+    /// Alrefen-side display context for the Accept/Reject confirmation. Rows are taken ONLY when
     /// <paramref name="summary"/> matches the signed payload's EUID: the summary is Alrefen-authored,
     /// deliberately unsigned, and NOT fetched via SigningRequestAccess — when it does not belong to this
     /// document, its fields are omitted entirely. Every row is marked
@@ -295,11 +295,11 @@ public static class SigningConfirmationParser
         new(labelKey, value, FromAlrefenUnsigned: fromUnsigned, LabelSuffix: labelSuffix);
 }
 
-/// <summary>One label/value row of the confirmation screen in operator terms (M-R52).</summary>
+/// <summary>One label/value row of the confirmation screen in operator terms.</summary>
 /// <param name="LabelKey">i18n key of the displayed label (the surface resolves it against its bundle).</param>
 /// <param name="Value">The operator-facing value — already mapped from any code.</param>
 /// <param name="FromAlrefenUnsigned">
-/// Alrefen-side display context outside the signed payload (M-R66): shown for orientation, never part of
+/// Alrefen-side display context outside the signed payload: shown for orientation, never part of
 /// the signed attestation.
 /// </param>
 /// <param name="LabelSuffix">

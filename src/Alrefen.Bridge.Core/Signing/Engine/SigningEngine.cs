@@ -73,7 +73,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
         _providers = providers;
         _pinPrompt = pinPrompt ?? throw new ArgumentNullException(nameof(pinPrompt));
         _policy = policy ?? throw new ArgumentNullException(nameof(policy),
-            "a real IPolicy (2c) is required; there is no allow-all default");
+            "a real IPolicy is required; there is no allow-all default");
         _options = options ?? new SigningEngineOptions();
         _time = time ?? TimeProvider.System;
         _drift = drift;
