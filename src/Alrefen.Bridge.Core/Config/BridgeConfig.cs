@@ -22,7 +22,7 @@ public sealed record PairedCompany
 }
 
 /// <summary>
-/// Local bridge configuration (%AppData%\Merot\Bridge\config.json).
+/// Local bridge configuration (%AppData%\Alrefen\Bridge\config.json).
 /// </summary>
 public sealed record BridgeConfig
 {

@@ -47,13 +47,13 @@ public sealed class CertificateRegistrationService
             return new CertificateRegistrationResult(companyId, CertificateRegistrationState.NotBound);
         }
 
-        var token = _proofSource.FindCertificate(thumbprint);
-        if (token is null)
+        var certificate = _proofSource.FindCertificate(thumbprint);
+        if (certificate is null)
         {
             return new CertificateRegistrationResult(companyId, CertificateRegistrationState.TokenNotPresent);
         }
 
-        var der = token.Certificate.RawData;
+        var der = certificate.Certificate.RawData;
         var proofContent = new Dictionary<string, object?>
         {
             ["agentId"] = _agentId.ToString(),

@@ -16,7 +16,7 @@ public sealed class DpapiSecretStore : ISecretStore
     private readonly string _directory;
 
     /// <param name="directory">Override the directory; defaults to
-    /// <c>%LOCALAPPDATA%\Merot\Bridge\secrets</c>.</param>
+    /// <c>%LOCALAPPDATA%\Alrefen\Bridge\secrets</c>.</param>
     public DpapiSecretStore(string? directory = null)
     {
         _directory = directory ?? Path.Combine(

@@ -187,10 +187,10 @@ public static class SigningConfirmationParser
         }
 
         // Check totals: computed by the normative rule itself.
-        if (PayloadShape.TryVatTotals(root, out _, out string vatTotal, out string vatGrand))
+        if (PayloadShape.TryVatTotals(root, out _, out string taxableTotal, out string vatTotal))
         {
-            fields.Add(Row("field.vat_taxable_total", vatTotal));
-            fields.Add(Row("field.vat_total", vatGrand));
+            fields.Add(Row("field.vat_taxable_total", taxableTotal));
+            fields.Add(Row("field.vat_total", vatTotal));
         }
     }
 

@@ -777,9 +777,9 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
         {
             foreach (var (id, open) in _sessions.ToList())
             {
-                var downForModeDegree = !_providers.Any(p =>
+                var tokenGone = !_providers.Any(p =>
                     Refresh(p, open.Session.Token) is not null);
-                if (downForModeDegree) DropSession(id);
+                if (tokenGone) DropSession(id);
             }
             return;
         }
