@@ -492,12 +492,12 @@ public partial class MainWindow : Window
         {
             section.Children.Add(new TextBlock
             {
-                Text = line.Item1,
+                Text = line.Text,
                 TextWrapping = TextWrapping.Wrap,
                 FontSize = 12,
-                Foreground = line.Item2 ? Brushes.SeaGreen : Brushes.OrangeRed,
+                Foreground = line.Ok ? Brushes.SeaGreen : Brushes.OrangeRed,
             });
-            if (!line.Item2 && !App.IsRegistering(company.Id))
+            if (!line.Ok && !App.IsRegistering(company.Id))
             {
                 var retryButton = new Button { Content = BridgeStrings.Get("button.retry_registration", _locale), HorizontalAlignment = HorizontalAlignment.Left };
                 retryButton.Click += async (_, _) => await App.RegisterCertificateAsync(company.Id).ConfigureAwait(true);

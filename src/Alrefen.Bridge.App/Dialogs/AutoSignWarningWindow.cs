@@ -7,7 +7,7 @@ namespace Alrefen.Bridge.App.Dialogs;
 
 public sealed class AutoSignWarningWindow : Window
 {
-    private static readonly string[] Tags_AutoSign =
+    private static readonly string[] AutoSignWarningKeys =
     {
         "autosign.warning.1",
         "autosign.warning.2",
@@ -18,7 +18,7 @@ public sealed class AutoSignWarningWindow : Window
         "autosign.warning.7",
     };
 
-    private static readonly string[] Tags_AutoDecisions =
+    private static readonly string[] AutoDecisionsWarningKeys =
     {
         "autodecisions.warning.1",
         "autodecisions.warning.2",
@@ -58,11 +58,11 @@ public sealed class AutoSignWarningWindow : Window
             TextWrapping = TextWrapping.Wrap,
         });
 
-        foreach (var tag in decisions ? Tags_AutoDecisions : Tags_AutoSign)
+        foreach (var key in decisions ? AutoDecisionsWarningKeys : AutoSignWarningKeys)
         {
             panel.Children.Add(new TextBlock
             {
-                Text = "- " + BridgeStrings.Get(tag, locale),
+                Text = "- " + BridgeStrings.Get(key, locale),
                 TextWrapping = TextWrapping.Wrap,
             });
         }

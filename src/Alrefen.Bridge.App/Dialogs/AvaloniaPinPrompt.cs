@@ -10,12 +10,12 @@ namespace Alrefen.Bridge.App.Dialogs;
 /// </summary>
 public sealed class AvaloniaPinPrompt : IPinPrompt
 {
-    private readonly Func<Window?> ownerProvider;
+    private readonly Func<Window?> _ownerProvider;
     private readonly Locale _locale;
 
     public AvaloniaPinPrompt(Func<Window?> ownerProvider, Locale? locale = null)
     {
-        this.ownerProvider = ownerProvider;
+        _ownerProvider = ownerProvider;
         _locale = locale ?? LocaleExtensions.DetectCurrent();
     }
 
@@ -23,5 +23,5 @@ public sealed class AvaloniaPinPrompt : IPinPrompt
         PinPromptContext context,
         CancellationToken ct) =>
         Dispatcher.UIThread.InvokeAsync(
-            () => PinPromptWindow.ShowAsync(context, _locale, ownerProvider(), ct));
+            () => PinPromptWindow.ShowAsync(context, _locale, _ownerProvider(), ct));
 }
