@@ -47,7 +47,7 @@ public sealed class Ed25519Key
 
     public static bool Verify(byte[] publicKey, byte[] message, byte[] signature)
     {
-        if (publicKey.Length != SeedLength || signature.Length != 64)
+        if (publicKey.Length != SeedLength || signature.Length != Ed25519PrivateKeyParameters.SignatureSize)
         {
             return false;
         }

@@ -227,13 +227,13 @@ public sealed class SigningPolicy : IPolicy
                 return entry;
             }
 
-            var euid = Bounded(root, "euid", 100);
+            var euid = Bounded(root, "euid", PayloadShape.MaxEuidLength);
             switch (purpose)
             {
                 case "accept_reject":
                 {
                     var accepted = root.TryGetProperty("isAccepted", out var v) && v.ValueKind == JsonValueKind.True;
-                    var reason = Bounded(root, "rejectReasonCode", 20);
+                    var reason = Bounded(root, "rejectReasonCode", PayloadShape.MaxCodeLength);
                     return entry with { Euid = euid, Decision = accepted ? "accepted" : reason == null ? "rejected" : $"rejected ({reason})" };
                 }
 
