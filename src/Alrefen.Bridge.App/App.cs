@@ -553,8 +553,7 @@ public class App : Application
                 serverPolicy: observedSource,
                 autoSignLog: AutoSignLog);
 
-            Func<Avalonia.Controls.Window?> mainWindowRef = () => _mainWindow is { IsVisible: true } ? _mainWindow : null;
-            var pinPrompt = new AvaloniaPinPrompt(mainWindowRef);
+            var pinPrompt = new AvaloniaPinPrompt(() => _mainWindow is { IsVisible: true } ? _mainWindow : null);
             var bindings = new CompanyCertificateBindings();
             var signingOptions = new SigningEngineOptions
             {

@@ -194,8 +194,7 @@ public partial class MainWindow : Window
 
     private async Task PickTokenLibraryAsync()
     {
-        var storage = StorageProvider;
-        var picked = await storage.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var picked = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
         {
             Title = BridgeStrings.Get("token_library.picker_title", _locale),
             AllowMultiple = false,

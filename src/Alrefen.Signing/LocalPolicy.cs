@@ -60,7 +60,6 @@ public static class LocalPolicy
                     + string.Join(", ", unexpected));
         }
 
-        bool read = SigningPurposes.IsRead(purpose);
         if (!string.Equals(cls, SigningPurposes.ClassOf(purpose), StringComparison.Ordinal))
         {
             return LocalPolicyDecision.Refuse(
@@ -68,7 +67,7 @@ public static class LocalPolicy
                 "request class '" + cls + "' does not match purpose '" + purpose + "'");
         }
 
-        if (read)
+        if (SigningPurposes.IsRead(purpose))
         {
             return LocalPolicyDecision.Allow("auto_signed_read");
         }

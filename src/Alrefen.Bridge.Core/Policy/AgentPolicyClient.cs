@@ -55,7 +55,7 @@ public sealed class AgentPolicyClient : IServerPolicySource
             "decisions-optin-v1");
         message.Headers.TryAddWithoutValidation(
             "Alrefen-Agent-Signature",
-            AgentSignatureHeader.Build(_key, "GET", pathAndQuery, default(ReadOnlySpan<byte>)));
+            AgentSignatureHeader.Build(_key, "GET", pathAndQuery));
 
         using var response = await _http.SendAsync(message, ct).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();

@@ -18,5 +18,5 @@ public sealed record ParsedPayload(
     /// each known field by name.
     /// </summary>
     public IEnumerable<string> TopLevelKeys =>
-        Root.EnumerateObject().Select((JsonProperty p) => p.Name);
+        Root.EnumerateObject().Select(p => p.Name);
 }

@@ -10,9 +10,7 @@ public enum PinPromptReason { TokenLogin, PerSignature }
 
 public sealed record PinPromptContext(
     TokenInfo Token,
-#pragma warning disable CS0618
     TokenCertificate Certificate,
-#pragma warning restore CS0618
     SigningRequest? Request,
     PinPromptReason Reason,
     int Attempt,
