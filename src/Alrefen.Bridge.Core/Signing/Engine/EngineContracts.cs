@@ -13,11 +13,3 @@ public interface IServerClockDrift
     /// <summary>Local clock minus server clock; null until observed.</summary>
     TimeSpan? CurrentDrift { get; }
 }
-
-public sealed partial class SigningEngine
-{
-    private sealed partial class SignRefusedException
-    {
-        public SignRefusedException(SigningRefusal refusal) : base(refusal.Message) => Refusal = refusal;
-    }
-}
