@@ -144,9 +144,9 @@ public sealed class FiscalHttpChannel : IFiscalChannel
             l.VatLevel, l.TaxGroup ?? "", l.MacedonianProduct)).ToList();
 
         // The API's header is optional; the configured fallback stands in when it is missing.
-        var header = w.Header is { } hh
-            ? new FiscalReceiptHeader(hh.TaxpayerName, hh.TaxpayerSeat ?? "", hh.OutletName,
-                hh.OutletAddress ?? "", hh.Edb ?? "", hh.VatNumber ?? "")
+        var header = w.Header is { } sent
+            ? new FiscalReceiptHeader(sent.TaxpayerName, sent.TaxpayerSeat ?? "", sent.OutletName,
+                sent.OutletAddress ?? "", sent.Edb ?? "", sent.VatNumber ?? "")
             : _fallbackHeader ?? new FiscalReceiptHeader("", "", "", "", "", "");
 
         // VAT per rate and change come from the server: neither is derived here.

@@ -38,8 +38,8 @@ public static class FiscalRunHost
     /// loop should not run: fiscal disabled, or a driver this build cannot
     /// construct (each with a warning). The driver channel is the caller's to
     /// build; queue and number-block stores are JSON files under
-    /// <paramref name="dataDirectory"/> (<c>BridgePaths.DataDirectory</c> in
-    /// production, <c>BridgePaths.Resolve().DataDirectory</c> in tools).
+    /// <paramref name="dataDirectory"/> (the app passes
+    /// <c>LocalApplicationData\Alrefen\Bridge</c>).
     /// </summary>
     public static FiscalRunLoop? Create(
         BridgeFiscalConfig config,
@@ -73,7 +73,7 @@ public static class FiscalRunHost
         {
             // The simulator's jobs carry fake fiscal numbers. Refuse it unless the
             // config explicitly opts in (dev/test only) — a stray "driver": "simulator"
-            // in a production bridge.json must not start printing made-up numbers.
+            // in a production config.json must not start printing made-up numbers.
             logger?.Error(
                 "Alrefen Bridge: fiscal driver 'simulator' issues fake fiscal numbers and runs only with fiscal.allowSimulator set to true (dev/test); the fiscal loop is not started");
             return null;
