@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using Alrefen.Bridge.Core.Signing.Keychain;
 
 namespace Alrefen.Bridge.Core.Secrets;
 
@@ -146,9 +147,9 @@ public sealed class KeychainSecretStore : ISecretStore
 
     private static string Describe(int status) => status switch
     {
-        -25293 => ", errSecAuthFailed",
-        -25308 => ", errSecInteractionNotAllowed: the keychain is locked or no user session is available",
-        -128 => ", errSecUserCanceled: access was denied in the keychain prompt",
+        KeychainErrorMap.ErrSecAuthFailed => ", errSecAuthFailed",
+        KeychainErrorMap.ErrSecInteractionNotAllowed => ", errSecInteractionNotAllowed: the keychain is locked or no user session is available",
+        KeychainErrorMap.ErrSecUserCanceled => ", errSecUserCanceled: access was denied in the keychain prompt",
         -25291 => ", errSecNotAvailable: no keychain is available",
         _ => string.Empty,
     };

@@ -77,7 +77,7 @@ public static class SigningRequestVerifier
     private static SigningRequestData ToData(Generated.SigningRequest r) => new(r.Id.ToString(), WireName(r.Purpose), WireName(r.Class), WireName(r.Environment), r.CertificateSerial, r.SigningInput, r.Payload, r.RequestTimestamp, r.ExpiresAt);
 }
 
-/// <summary>Maps token and shared verifier reasons onto the locked BridgeReason codebook.</summary>
+/// <summary>Maps token and shared verifier reasons onto the locked <see cref="Generated.SigningRequestRefusalReason"/> codebook.</summary>
 public static class SignFailure
 {
     public static Generated.SigningRequestRefusalReason ToReason(SignFailureKind kind) => WireReasons.For(kind) switch
