@@ -293,12 +293,12 @@ public class App : Application
     /// <summary>Перечитує політику сервера й повертає лише прапорець автопідпису.</summary>
     internal static async Task<bool?> RefreshServerAutoSignFlagAsync()
     {
-        return (await RefreshServerPolicyAsync()).Item1;
+        return (await RefreshServerPolicyAsync()).AutoSign;
     }
 
     /// <summary>Перечитує обидва прапорці сервера одним запитом. Відповідь записується, тільки якщо
     /// _policyClient за цей час не замінили.</summary>
-    internal static async Task<(bool?, bool?)> RefreshServerPolicyAsync()
+    internal static async Task<(bool? AutoSign, bool? Decisions)> RefreshServerPolicyAsync()
     {
         var client = _policyClient;
         if (client is null)

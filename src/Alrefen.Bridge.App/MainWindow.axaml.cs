@@ -450,7 +450,7 @@ public partial class MainWindow : Window
         {
             // Ask the server first; only when it allows decisions auto-sign is the warning
             // dialog shown, and only the operator's confirmation there turns it on.
-            var serverAllows = (await App.RefreshServerPolicyAsync().ConfigureAwait(true)).Item2 == true;
+            var serverAllows = (await App.RefreshServerPolicyAsync().ConfigureAwait(true)).Decisions == true;
             if (serverAllows)
             {
                 serverAllows = await AutoSignWarningWindow
