@@ -1,3 +1,6 @@
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Alrefen.Bridge.Core.Config;
 using Alrefen.Bridge.Core.Generated;
@@ -89,6 +92,83 @@ public sealed class SigningEngineTests
             Assert.Equal(SignFailureKind.PinIncorrect, wrong.Refusal!.Kind);
             Assert.Equal(SigningRequestRefusalReason.PinLocked, wrong.ToRefuseRequest().Reason);
         }
+    }
+
+    /// <summary>Tokens whose keys ask for the token's own PIN on every signature, as a CKA_ALWAYS_AUTHENTICATE key does.</summary>
+    private sealed class PerSignatureTokens : ITokenProvider
+    {
+        private readonly List<(TokenCertificate Certificate, RSA Key, string Pin)> _keys = [];
+
+        public PerSignatureTokens(params string[] pins)
+        {
+            foreach (var pin in pins)
+            {
+                var key = RSA.Create(2048);
+                var certificate = new CertificateRequest("CN=Signer " + pin, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                    .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+                var token = new TokenInfo { Id = "token-" + pin, Kind = TokenProviderKind.Pkcs11, Label = "Token " + pin, RequiresPin = true };
+                _keys.Add((new TokenCertificate(token, certificate, [1], KeyProtection.HardwareToken), key, pin));
+            }
+        }
+
+        public X509Certificate2 Certificate(int index) => _keys[index].Certificate.Certificate;
+
+        public TokenProviderKind Kind => TokenProviderKind.Pkcs11;
+
+        public IEnumerable<TokenInfo> List() => _keys.Select(k => k.Certificate.Token);
+
+        public IReadOnlyList<TokenCertificate> ListCertificates(TokenInfo token) =>
+            _keys.Where(k => k.Certificate.Token.Id == token.Id).Select(k => k.Certificate).ToList();
+
+        public ITokenSession Login(TokenInfo token, SecureString? pin)
+        {
+            var session = new Session(_keys.Single(k => k.Certificate.Token.Id == token.Id));
+            session.Check(pin);
+            return session;
+        }
+
+        private sealed class Session((TokenCertificate Certificate, RSA Key, string Pin) key) : ITokenSession
+        {
+            public TokenInfo Token => key.Certificate.Token;
+
+            public bool RequiresPinPerSignature(TokenCertificate certificate) => true;
+
+            public void Check(SecureString? pin)
+            {
+                if (pin is null || new System.Net.NetworkCredential("", pin).Password != key.Pin)
+                {
+                    throw new TokenException(TokenErrorKind.PinIncorrect, "wrong PIN for " + key.Certificate.Token.Label);
+                }
+            }
+
+            public byte[] SignRs256(TokenCertificate certificate, byte[] data, SecureString? pin)
+            {
+                Check(pin);
+                return key.Key.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+    }
+
+    [Fact]
+    public async Task SilentSigning_OffersTheHeldPinOnlyToTheTokenItWasGivenFor()
+    {
+        var tokens = new PerSignatureTokens("1111", "2222");
+        var prompt = new ScriptedPinPrompt("1111", "2222", "1111");
+        using var engine = new SigningEngine([tokens], prompt, new SigningPolicy(new BridgeConfig()),
+            new SigningEngineOptions { AutoSignActive = () => true });
+
+        foreach (var index in new[] { 0, 1, 0 })
+        {
+            var result = await engine.Sign(Requests.Read(tokens.Certificate(index)), default);
+            Assert.True(result.IsSigned, result.Refusal?.Message);
+        }
+
+        Assert.Equal([PinPromptReason.TokenLogin, PinPromptReason.TokenLogin, PinPromptReason.PerSignature],
+            prompt.Prompts.Select(p => p.Reason));
     }
 
     [Fact]

@@ -60,6 +60,9 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
     // `_heldPin` je volatile: cteni (HasHeldPin) probiha BEZ `_gate`.
     private volatile SecureString? _heldPin;
 
+    // token, jehoz PIN je drzeny: jinemu tokenu se nepredklada
+    private volatile string? _heldPinTokenId;
+
     public SigningEngine(
         IReadOnlyList<ITokenProvider> providers,
         IPinPrompt pinPrompt,
@@ -303,7 +306,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
     /// <summary>Drzet si PIN pro tiche podpisovani (jen pri aktivnim rezimu).
     /// Kopie je nutna: sdileny SecureString z promptu se po navratu
     /// disposne.</summary>
-    private void RetainPin(SecureString pin)
+    private void RetainPin(SecureString pin, string tokenId)
     {
         if (!AutoSignActive()) return;
         SecureString copy;
@@ -312,6 +315,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
         {
             return;
         }
+        _heldPinTokenId = tokenId;
         var previous = Interlocked.Exchange(ref _heldPin, copy);
         previous?.Dispose();
         if (previous is null) RaiseHeldPinChanged();
@@ -560,7 +564,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
 
                     acquired = provider.Login(current, pin);
                     // Ponechat PIN pro tiche podpisovani (jen pri aktivnim rezimu)
-                    RetainPin(pin);
+                    RetainPin(pin, token.Id);
                 }
                 _sessions[token.Id] = new OpenSession(acquired, _time.GetUtcNow());
                 return (acquired, null);
@@ -614,7 +618,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
         else
         {
             var heldSnapshot = Volatile.Read(ref _heldPin);
-            if (heldSnapshot is not null)
+            if (heldSnapshot is not null && _heldPinTokenId == certificate.Token.Id)
             {
                 try
                 {
@@ -689,7 +693,7 @@ public sealed partial class SigningEngine : ISigningEngine, ICertificateProofSou
                     // prvni PIN, ktery token skutecne akceptoval, se
                     // drzi (kopie) pro tiche podpisovani.
                     if (Volatile.Read(ref _heldPin) is null)
-                        RetainPin(pin);
+                        RetainPin(pin, certificate.Token.Id);
                     return sig;
                 }
                 catch (TokenException ex) when (ex.Kind == TokenErrorKind.PinIncorrect)
