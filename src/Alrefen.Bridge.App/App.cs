@@ -38,6 +38,8 @@ public class App : Application
     private static ILogger? _logger;
     private static CertificateRegistrationService? _registration;
     private static CancellationTokenSource? _registrationCts;
+    // Оновлення агента йдуть по черзі: друге чекає, поки перше прибере старі екземпляри й запустить нові.
+    private static readonly SemaphoreSlim RefreshGate = new(1, 1);
     // Transport до сервера для прапорців агента. Створюється до SigningEngine і лишається доступним,
     // навіть якщо сам engine не стартував.
     private static AgentPolicyClient? _policyClient;
@@ -136,40 +138,48 @@ public class App : Application
     /// </summary>
     internal static async Task RefreshSigningAgentAsync()
     {
-        // Попередній connection manager треба спочатку зупинити — інакше два підключення до сервера
-        // працювали б одночасно.
-        if (_connectionManager is not null)
+        await RefreshGate.WaitAsync().ConfigureAwait(true);
+        try
         {
-            var previous = _connectionManager;
-            _connectionManager = null;
-            try
+            // Попередній connection manager треба спочатку зупинити — інакше два підключення до сервера
+            // працювали б одночасно.
+            if (_connectionManager is not null)
             {
-                await previous.DisposeAsync().ConfigureAwait(true);
+                var previous = _connectionManager;
+                _connectionManager = null;
+                try
+                {
+                    await previous.DisposeAsync().ConfigureAwait(true);
+                }
+                catch (Exception ex)
+                {
+                    _logger?.Warning(ex, "Alrefen Bridge: error disposing the previous connection manager");
+                }
             }
-            catch (Exception ex)
-            {
-                _logger?.Warning(ex, "Alrefen Bridge: error disposing the previous connection manager");
-            }
+
+            _registrationCts?.Cancel();
+            _registrationCts = null;
+            _registration = null;
+            _fiscalCts?.Cancel();
+            _fiscalCts = null;
+            _fiscalLoop = null;
+            _signingEngine?.Dispose();
+            _signingEngine = null;
+            _policyClient = null;
+            ServerAllowsAutoSign = null;
+            ServerAllowsDecisionsAutoSign = null;
+
+            CurrentState = StartSigningAgent();
+            PublishStatus();
+
+            // Прапорці сервера й реєстрацію сертифікатів запускаємо у фоні: старт агента від них не залежить.
+            _ = RefreshAutoSignSectionAfterCheckAsync();
+            _ = RegisterPendingCertificatesAsync();
         }
-
-        _registrationCts?.Cancel();
-        _registrationCts = null;
-        _registration = null;
-        _fiscalCts?.Cancel();
-        _fiscalCts = null;
-        _fiscalLoop = null;
-        _signingEngine?.Dispose();
-        _signingEngine = null;
-        _policyClient = null;
-        ServerAllowsAutoSign = null;
-        ServerAllowsDecisionsAutoSign = null;
-
-        CurrentState = StartSigningAgent();
-        PublishStatus();
-
-        // Прапорці сервера й реєстрацію сертифікатів запускаємо у фоні: старт агента від них не залежить.
-        _ = RefreshAutoSignSectionAfterCheckAsync();
-        _ = RegisterPendingCertificatesAsync();
+        finally
+        {
+            RefreshGate.Release();
+        }
     }
 
     /// <summary>Рядок статусу з бейджами автопідпису, автоматичних рішень і утримуваного PIN.</summary>

@@ -39,6 +39,14 @@ public sealed class StartPathTests
         StartupHook.Initialize();
         var qualified = SoftHsmTokenMaker.Create(Path.Combine(home, "token"), "1234")[1];
         await using var server = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        var streams = 0; // the agent streams the server holds open now
+        server.Use(async (context, next) =>
+        {
+            var stream = context.Request.Path.Value!.EndsWith("/stream", StringComparison.Ordinal);
+            if (stream) Interlocked.Increment(ref streams);
+            try { await next(context); }
+            finally { if (stream) Interlocked.Decrement(ref streams); }
+        });
         await server.StartAsync();
         var address = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         new BridgeConfigStore().Save(new BridgeConfig { ApiBaseUrl = address, Pkcs11Modules = [SoftHsmTokenMaker.ModulePath] });
@@ -57,6 +65,12 @@ public sealed class StartPathTests
         await WaitFor(() => main.GetLogicalDescendants().OfType<TextBlock>()
             .Any(t => t.Text?.StartsWith("Not available: the account owner has not allowed automatic signing") == true));
         Assert.NotNull(SecretStores.CreateDefault().Load("device-key"));
+
+        // Two refreshes at once (the tray and the settings) leave one connection to the server.
+        await Task.WhenAll(App.RefreshSigningAgentAsync(), App.RefreshSigningAgentAsync());
+        await WaitFor(() => streams == 1);
+        await Task.Delay(1000);
+        Assert.Equal(1, streams);
 
         // The window closed to the tray: the PIN prompt for the registration proof opens on its own.
         var company = Guid.Parse("8a4d1c52-6f0e-4e3b-9c1a-2b7f5e9d0a11");
