@@ -63,7 +63,7 @@ public sealed class FiscalLoggingPfxTests
     }
 
     [Fact]
-    public void OfflineSales_TakeTheNextReservedNumber_OnceEach_UntilTheBlockRunsOut()
+    public async Task OfflineSales_TakeTheNextReservedNumber_OnceEach_UntilTheBlockRunsOut()
     {
         var blocks = new FiscalNumberBlocks(new InMemoryFiscalNumberBlockStore());
         var queue = new FiscalJobQueue(new InMemoryFiscalJobStore());
@@ -76,6 +76,42 @@ public sealed class FiscalLoggingPfxTests
         Assert.Equal((7, 7, 8), (first!.Receipt.DailySeq, again!.Receipt.DailySeq, second!.Receipt.DailySeq));
         Assert.Null(FiscalOfflineSales.Queue(blocks, queue, Receipt("C", 0)));
         Assert.Throws<InvalidOperationException>(() => blocks.Add(new FiscalNumberBlock("r2", "FP-1", "2026-12-10", 8, 9, 0)));
+
+        // The same sale queued twice at once still takes one number.
+        var held = new HeldBlockStore();
+        var heldBlocks = new FiscalNumberBlocks(held);
+        var heldQueue = new FiscalJobQueue(new InMemoryFiscalJobStore());
+        heldBlocks.Add(new FiscalNumberBlock("r1", "FP-1", "2026-12-10", 7, 8, 0));
+        var queued = Task.Run(() => FiscalOfflineSales.Queue(heldBlocks, heldQueue, Receipt("A", 0)));
+        held.Taking.Wait();
+        var queuedAgain = Task.Run(() => FiscalOfflineSales.Queue(heldBlocks, heldQueue, Receipt("A", 0)));
+        await Task.Delay(200);
+        held.Release.Set();
+        await Task.WhenAll(queued, queuedAgain);
+        Assert.Equal(1, heldBlocks.Remaining("FP-1", "2026-12-10"));
+    }
+
+    /// <summary>Holds the save of the first number taken until the test lets it go.</summary>
+    private sealed class HeldBlockStore : IFiscalNumberBlockStore
+    {
+        private readonly InMemoryFiscalNumberBlockStore _inner = new();
+
+        public ManualResetEventSlim Taking { get; } = new();
+
+        public ManualResetEventSlim Release { get; } = new();
+
+        public IReadOnlyList<FiscalNumberBlock> Load() => _inner.Load();
+
+        public void Save(IReadOnlyList<FiscalNumberBlock> blocks)
+        {
+            if (blocks.Any(b => b.NextSeq > b.FirstSeq) && !Taking.IsSet)
+            {
+                Taking.Set();
+                Release.Wait();
+            }
+
+            _inner.Save(blocks);
+        }
     }
 
     [Fact]
