@@ -13,6 +13,7 @@ using Alrefen.Signing;
 using Alrefen.Stubs.Api;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -33,9 +34,10 @@ public sealed class ServerTests
         public async ValueTask DisposeAsync() => await App.DisposeAsync();
     }
 
-    private static async Task<Server> StartAsync(params string[] options)
+    private static async Task<Server> StartAsync(string[]? options = null, Func<HttpContext, RequestDelegate, Task>? middleware = null)
     {
-        var app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. options]);
+        var app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. options ?? []]);
+        if (middleware is not null) app.Use(middleware);
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new Server { App = app, Base = new Uri(address) };
@@ -138,6 +140,48 @@ public sealed class ServerTests
         Assert.Equal(("refused", "policy"), (unconfirmedWrite["state"]!.GetValue<string>(), unconfirmedWrite["refusalReason"]!.GetValue<string>()));
         Assert.Contains(refuseWebSocket ? ConnectionState.ConnectedLongPoll : ConnectionState.ConnectedWebSocket, states);
         Assert.NotNull(drift.CurrentDrift);
+    }
+
+    private sealed class NoRequests : ISigningRequestHandler
+    {
+        public Task HandleAsync(SigningRequest request, CancellationToken ct) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task Connection_WhoseWebSocketSessionDropsAfterEarlierFailedUpgrades_TriesTheWebSocketAgain()
+    {
+        var streams = 0;
+        await using var server = await StartAsync(middleware: async (context, next) =>
+        {
+            var stream = context.Request.Path.Value!.EndsWith("/stream", StringComparison.Ordinal) ? Interlocked.Increment(ref streams) : 0;
+            if (stream is 1 or 2)
+            {
+                context.Response.StatusCode = 503; // two failed upgrades
+                return;
+            }
+
+            if (stream == 3)
+            {
+                _ = Task.Delay(300).ContinueWith(_ => context.Abort()); // a session that then drops without a close
+            }
+
+            await next(context);
+        });
+        var paired = await PairAsync(server);
+        var states = new List<ConnectionState>();
+        await using var manager = new ConnectionManager(server.Base, paired.Response!.AgentId, paired.Response.AgentSecret, paired.KeyPair!,
+            new NoRequests(), backoff: new BackoffPolicy(TimeSpan.FromMilliseconds(20)),
+            transport: new ConnectionTransportOptions { MinFailuresBeforeLongPoll = 3, FallbackWindow = TimeSpan.Zero });
+        manager.StateChanged += states.Add;
+        manager.Start();
+
+        for (var i = 0; i < 100 && streams < 4; i++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.Equal(4, streams);
+        Assert.DoesNotContain(ConnectionState.ConnectedLongPoll, states);
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public sealed class ConnectionManager : IAsyncDisposable
     private readonly Ed25519Key _key;
     private readonly ISigningRequestHandler _handler;
     private readonly HttpClient _http;
+    private readonly HttpClient? _ownedHttp; // made here when none was handed in; disposed with the manager
     private readonly BackoffPolicy _backoff;
     private readonly ILogger? _logger;
     private readonly ServerClockDrift? _clockDrift;
@@ -58,7 +59,7 @@ public sealed class ConnectionManager : IAsyncDisposable
         _agentSecret = agentSecret;
         _key = key;
         _handler = handler;
-        _http = httpClient ?? new HttpClient { BaseAddress = apiBaseUrl };
+        _http = httpClient ?? (_ownedHttp = new HttpClient { BaseAddress = apiBaseUrl });
         _backoff = backoff ?? new BackoffPolicy();
         _logger = logger;
         _clockDrift = clockDrift;
@@ -93,6 +94,7 @@ public sealed class ConnectionManager : IAsyncDisposable
     {
         await StopAsync().ConfigureAwait(false);
         _cts?.Dispose();
+        _ownedHttp?.Dispose();
     }
 
     // ------------------------------------------------------------------------- loop
@@ -126,7 +128,8 @@ public sealed class ConnectionManager : IAsyncDisposable
 
                 if (triedWebSocket)
                 {
-                    await RunWebSocketOnceAsync(ct).ConfigureAwait(false);
+                    // the handshake itself clears the streak: a session that drops later is one failure, not one more
+                    await RunWebSocketOnceAsync(ct, () => { wsFailures = 0; firstWsFailureAt = null; }).ConfigureAwait(false);
                     // one session per connection (per the spec): if we are on long-poll and the WebSocket served again —
                     // switch back, otherwise we would choose the wrong channel for a new signal later.
                     if (usingLongPoll)
@@ -195,7 +198,7 @@ public sealed class ConnectionManager : IAsyncDisposable
     private TimeSpan NextRetryDelay() =>
         _transport.WebSocketRetryInterval + TimeSpan.FromMilliseconds(_transport.WebSocketRetryInterval.TotalMilliseconds * 0.2 * Random.Shared.NextDouble());
 
-    private async Task RunWebSocketOnceAsync(CancellationToken ct)
+    private async Task RunWebSocketOnceAsync(CancellationToken ct, Action onConnected)
     {
         var path = $"/v1/agents/{_agentId}/stream";
         var httpUri = new Uri(_apiBaseUrl, path);
@@ -225,6 +228,7 @@ public sealed class ConnectionManager : IAsyncDisposable
             _clockDrift.ObserveHeader(dateValues.FirstOrDefault());
         }
         _logger?.Information("Alrefen Bridge: WebSocket connected");
+        onConnected();
         RaiseStateChanged(ConnectionState.ConnectedWebSocket);
 
         using var heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
