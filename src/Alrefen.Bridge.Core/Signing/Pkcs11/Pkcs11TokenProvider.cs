@@ -20,7 +20,8 @@ public sealed class Pkcs11TokenProvider : ITokenProvider
     private static readonly Pkcs11InteropFactories Factories = new();
 
     // A module is initialised once per process: a second C_Initialize would fail, and a C_Finalize
-    // would pull the tokens from under every other provider on the same module.
+    // would pull the tokens from under every other provider on the same module. Loads take the lock,
+    // since GetOrAdd alone may run the loading factory twice for one path.
     private static readonly ConcurrentDictionary<string, IPkcs11Library> Libraries = new(StringComparer.Ordinal);
 
     private readonly IPkcs11Library _library;
@@ -53,9 +54,12 @@ public sealed class Pkcs11TokenProvider : ITokenProvider
     {
         try
         {
-            var library = Libraries.GetOrAdd(module.Path,
-                path => Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, path, AppType.MultiThreaded));
-            return new Pkcs11TokenProvider(library, module);
+            lock (Libraries)
+            {
+                var library = Libraries.GetOrAdd(module.Path,
+                    path => Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, path, AppType.MultiThreaded));
+                return new Pkcs11TokenProvider(library, module);
+            }
         }
         catch (Pkcs11Exception e)
         {
