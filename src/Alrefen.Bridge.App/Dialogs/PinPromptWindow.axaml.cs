@@ -68,7 +68,8 @@ public partial class PinPromptWindow : Window
 
         if (ct.CanBeCanceled)
         {
-            ct.Register(() => Dispatcher.UIThread.Post(window.Close));
+            var registration = ct.Register(() => Dispatcher.UIThread.Post(window.Close));
+            window.Closed += (_, _) => registration.Dispose();
         }
 
         if (owner != null)

@@ -40,7 +40,8 @@ public partial class SigningConfirmationWindow : Window
         // Cancellation: close the window and treat as Decline (the user never clicked).
         if (ct.CanBeCanceled)
         {
-            ct.Register(() => Avalonia.Threading.Dispatcher.UIThread.Post(window.Close));
+            var registration = ct.Register(() => Avalonia.Threading.Dispatcher.UIThread.Post(window.Close));
+            window.Closed += (_, _) => registration.Dispose();
         }
 
         window.Show();
