@@ -128,7 +128,7 @@ public sealed class ConnectionManager : IAsyncDisposable
 
                 if (triedWebSocket)
                 {
-                    // the handshake itself clears the streak: a session that drops later is one failure, not one more
+                    // the handshake itself clears the streak: a session that drops later starts a new one
                     await RunWebSocketOnceAsync(ct, () => { wsFailures = 0; firstWsFailureAt = null; }).ConfigureAwait(false);
                     // one session per connection (per the spec): if we are on long-poll and the WebSocket served again —
                     // switch back, otherwise we would choose the wrong channel for a new signal later.
