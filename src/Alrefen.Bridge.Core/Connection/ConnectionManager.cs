@@ -128,7 +128,7 @@ public sealed class ConnectionManager : IAsyncDisposable
 
                 if (triedWebSocket)
                 {
-                    // the handshake itself clears the streak: a session that drops later starts a new one
+                    // the WebSocket handshake succeeded — it's clear, we reset the streak (a session that drops later starts a new one)
                     await RunWebSocketOnceAsync(ct, () => { wsFailures = 0; firstWsFailureAt = null; }).ConfigureAwait(false);
                     // one session per connection (per the spec): if we are on long-poll and the WebSocket served again —
                     // switch back, otherwise we would choose the wrong channel for a new signal later.
@@ -181,11 +181,6 @@ public sealed class ConnectionManager : IAsyncDisposable
 
             if (succeeded)
             {
-                if (triedWebSocket)
-                {
-                    wsFailures = 0; // the WebSocket handshake succeeded — it's clear, we reset the streak
-                    firstWsFailureAt = null;
-                }
                 continue; // long-poll: no delay, the next GET immediately
             }
 
